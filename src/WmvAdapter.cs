@@ -252,11 +252,20 @@ namespace SplitWmvToBmps
         /// </param>
         int ISampleGrabberCB.BufferCB(double sampleTime, IntPtr pBuffer, int bufferLen)
         {
-            // The bitmap wraps the grabber's buffer without copying, so it must be saved inside
-            // this callback before the buffer returns. The stride assumes Width * 3 has no row
-            // padding.
-            using (var image = new Bitmap(_width, _height, _width * 3, PixelFormat.Format24bppRgb, pBuffer))
+            // The frame is copied row by row into a bitmap that owns its memory, since libgdiplus
+            // misreads a 24 bpp bitmap built over an outside buffer. Each row of the buffer is
+            // taken as Width * 3 bytes with no padding.
+            using (var image = new Bitmap(_width, _height, PixelFormat.Format24bppRgb))
             {
+                BitmapData imageData = image.LockBits(new Rectangle(0, 0, _width, _height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                for (int y = 0; y < _height; y++)
+                {
+                    unsafe
+                    {
+                        Buffer.MemoryCopy((byte*)pBuffer + (y * _width * 3), (byte*)imageData.Scan0 + (y * imageData.Stride), imageData.Stride, _width * 3);
+                    }
+                }
+                image.UnlockBits(imageData);
                 // Rotating 180 degrees and then flipping horizontally comes down to a vertical
                 // flip, which turns DirectShow's bottom-up rows upright.
                 image.RotateFlip(RotateFlipType.Rotate180FlipX);
@@ -264,11 +273,11 @@ namespace SplitWmvToBmps
                 {
                     // The grayscale copy is never disposed; its memory is freed only when the
                     // finalizer runs.
-                    ImageHelper.MakeGrayscale2(image).Save(GetOutputFile(_outFolder, _frameId));
+                    ImageHelper.MakeGrayscale2(image).Save(GetOutputFile(_outFolder, _frameId), ImageFormat.Bmp);
                 }
                 else
                 {
-                    image.Save(GetOutputFile(_outFolder, _frameId));
+                    image.Save(GetOutputFile(_outFolder, _frameId), ImageFormat.Bmp);
                 }
                 // Counts only frames that saved; if Save throws, the exception leaves this
                 // callback and the count does not advance.
