@@ -46,6 +46,7 @@ namespace SplitWmvToBmps
                     }
                     adapter.Start();
                     adapter.WaitUntilDone();
+                    adapter.Dispose();
                     _log.WriteLine(LoggingEvent.Info, "Done.");
                 }
                 catch (Exception ex)
