@@ -34,19 +34,22 @@ namespace SplitWmvToBmps
                 Directory.CreateDirectory(args[1]); // create output folder if it is not exists
                 try
                 {
-                    var adapter = new WmvAdapter(_log, args[0], args[1]);
-                    if (args.Length == 3)
+                    // Disposed on every path, so the graph is stopped and released even when
+                    // Start or WaitUntilDone throws.
+                    using (var adapter = new WmvAdapter(_log, args[0], args[1]))
                     {
-                        // Only the exact lowercase text "gs" turns on grayscale; any other third
-                        // argument is ignored.
-                        if (args[2] == "gs")
+                        if (args.Length == 3)
                         {
-                            adapter.GrayScale = true;
+                            // Only the exact lowercase text "gs" turns on grayscale; any other third
+                            // argument is ignored.
+                            if (args[2] == "gs")
+                            {
+                                adapter.GrayScale = true;
+                            }
                         }
+                        adapter.Start();
+                        adapter.WaitUntilDone();
                     }
-                    adapter.Start();
-                    adapter.WaitUntilDone();
-                    adapter.Dispose();
                     _log.WriteLine(LoggingEvent.Info, "Done.");
                 }
                 catch (Exception ex)
