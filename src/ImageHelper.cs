@@ -39,7 +39,7 @@ namespace SplitWmvToBmps
         /// <summary>
         /// Returns a new 24 bpp bitmap holding a grayscale version of the original image.
         /// </summary>
-        public static Bitmap MakeGrayscale2(Bitmap original)
+        public static Bitmap MakeGrayscale(Bitmap original)
         {
             //create a blank bitmap the same size as original
             Bitmap newBitmap = new Bitmap(original.Width, original.Height, PixelFormat.Format24bppRgb);

@@ -273,7 +273,7 @@ namespace SplitWmvToBmps
                 {
                     // The grayscale copy is never disposed; its memory is freed only when the
                     // finalizer runs.
-                    ImageHelper.MakeGrayscale2(image).Save(GetOutputFile(_outFolder, _frameId), ImageFormat.Bmp);
+                    ImageHelper.MakeGrayscale(image).Save(GetOutputFile(_outFolder, _frameId), ImageFormat.Bmp);
                 }
                 else
                 {

@@ -84,7 +84,7 @@ namespace SplitWmvToBmps.Tests
                 {
                     original.SetPixel(i % 3, i / 3, colours[i]);
                 }
-                using (var gray = ImageHelper.MakeGrayscale2(original))
+                using (var gray = ImageHelper.MakeGrayscale(original))
                 {
                     var pixels = Enumerable.Range(0, colours.Length).Select(i => gray.GetPixel(i % 3, i / 3));
                     Assert.Equal(new[] { 60, 118, 22, 2, 255, 18 }, pixels.Select(c => (c.R == c.G) && (c.G == c.B) ? c.R : -1));
