@@ -52,7 +52,7 @@ namespace SplitWmvToBmps
 
             // Three bytes per pixel in Format24bppRgb; rows are addressed through Stride, which
             // may include padding past Width * 3.
-            int rgbStride = 3;
+            int bytesPerPixel = 3;
 
             //loop through the pixels of the images to set each pixel in our new image to a grayscale version of the pixel on the original
             for (int y = 0; y < original.Height; y++)
@@ -64,7 +64,7 @@ namespace SplitWmvToBmps
 
                     for (int x = 0; x < original.Width; x++)
                     {
-                        int xIndx = x * rgbStride;
+                        int xIndx = x * bytesPerPixel;
                         // Bytes are stored in B, G, R order, so index +2 is red and feeds the 0.3
                         // weight.
                         byte grayScale = _rgb[originalRow[xIndx + 2], originalRow[xIndx + 1], originalRow[xIndx]];
