@@ -69,10 +69,9 @@ namespace SplitWmvToBmps
                         // weight.
                         byte grayScale = _rgb[originalRow[xIndx + 2], originalRow[xIndx + 1], originalRow[xIndx]];
 
-                        byte val = grayScale;
-                        newRow[xIndx + 0] = val;
-                        newRow[xIndx + 1] = val;
-                        newRow[xIndx + 2] = val;
+                        newRow[xIndx + 0] = grayScale;
+                        newRow[xIndx + 1] = grayScale;
+                        newRow[xIndx + 2] = grayScale;
                     }
 
                 }
